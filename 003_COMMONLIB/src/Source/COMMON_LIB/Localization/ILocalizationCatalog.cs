@@ -1,0 +1,6 @@
+namespace CommonLib.Localization;
+
+public interface ILocalizationCatalog
+{
+    string GetString(string key);
+}
