@@ -338,7 +338,7 @@ namespace CipherTool
                     BigInteger x = g.ModPow(r, n);
                     if (!x.Equals(BigInteger.One) && !x.Equals(n.Subtract(BigInteger.One)))
                     {
-                        for (int j = 1; j < s; j++)
+                        for (int j = 1; j <= s; j++)
                         {
                             BigInteger y = x.ModPow(BigInteger.Two, n);
                             if (y.Equals(BigInteger.One))

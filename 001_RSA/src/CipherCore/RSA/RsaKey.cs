@@ -374,7 +374,7 @@ namespace CipherTool
                 if (x.Equals(BigInteger.One) || x.Equals(n.Subtract(BigInteger.One)))
                     continue;
 
-                for (int i = 1; i < t; i++)
+                for (int i = 1; i <= t; i++)
                 {
                     var xSquared = x.ModPow(BigInteger.Two, n);
 
