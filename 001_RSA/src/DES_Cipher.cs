@@ -77,9 +77,8 @@ public static class DesCipher
 			Array.Copy(key1, 0, key3, 0, 8);
 		}
 
-		var encrypted = DesEncrypt(data, key1, c_mode, p_mode);
-		var decrypted = DesDecrypt(encrypted, key2, c_mode, PaddingMode.None);
-		return DesEncrypt(decrypted, key3, c_mode, PaddingMode.None);
+		var padded = DesDecrypt(DesEncrypt(data, key1, CipherMode.ECB, p_mode), key1, CipherMode.ECB, PaddingMode.None);
+		return TdesCryptLegacy(padded, [.. key1, .. key2, .. key3], encrypt: true, mode: c_mode);
 	}
 
 	public static byte[] Decrypt_3DES(byte[] data, byte[] key, CipherMode c_mode, PaddingMode p_mode)
@@ -109,19 +108,17 @@ public static class DesCipher
 			Array.Copy(key1, 0, key3, 0, 8);
 		}
 
-		var decrypted1 = DesDecrypt(data, key3, c_mode, PaddingMode.None);
-		var encrypted2 = DesEncrypt(decrypted1, key2, c_mode, PaddingMode.None);
-		var decrypted3 = DesDecrypt(encrypted2, key1, c_mode, PaddingMode.None);
+		var decrypted3 = TdesCryptLegacy(data, [.. key1, .. key2, .. key3], encrypt: false, mode: c_mode);
 
 		if (p_mode is PaddingMode.None or PaddingMode.Zeros)
 		{
 			return decrypted3;
 		}
 
-		return UnpadPkcs7(decrypted3, 8);
+		return UnpadPkcs7(decrypted3, 8, checkPadBytes: p_mode == PaddingMode.PKCS7);
 	}
 
-	private static byte[] UnpadPkcs7(byte[] buf, int blockSize)
+	private static byte[] UnpadPkcs7(byte[] buf, int blockSize, bool checkPadBytes)
 	{
 		if (buf.Length == 0 || buf.Length % blockSize != 0)
 			throw new CryptographicException("Invalid PKCS7: bad length.");
@@ -131,7 +128,7 @@ public static class DesCipher
 			throw new CryptographicException("Invalid PKCS7: bad pad value.");
 
 		for (int i = 1; i <= pad; i++)
-			if (buf[^i] != pad)
+			if (checkPadBytes && buf[^i] != pad)
 				throw new CryptographicException("Invalid PKCS7: inconsistent pad.");
 
 		var result = new byte[buf.Length - pad];

@@ -9,6 +9,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Utilities;
 
 namespace CipherTool
 {
@@ -89,23 +90,24 @@ namespace CipherTool
         }
         public byte[] ExportPrivateKeyComponentsToZMK(byte[] zmk)
         {
-            var pBytes = privateKey.P.ToByteArrayUnsigned().ToList();
+            int length = Math.Max(privateKey.P.ToByteArrayUnsigned().Length, privateKey.Q.ToByteArrayUnsigned().Length);
+            var pBytes = BigIntegers.AsUnsignedByteArray(length, privateKey.P).ToList();
             pBytes.Add(0x80);
             while (pBytes.Count % 8 != 0) pBytes.Add(0x00);
             byte[] pBuffer = pBytes.ToArray();
-            var qBytes = privateKey.Q.ToByteArrayUnsigned().ToList();
+            var qBytes = BigIntegers.AsUnsignedByteArray(length, privateKey.Q).ToList();
             qBytes.Add(0x80);
             while (qBytes.Count % 8 != 0) qBytes.Add(0x00);
             byte[] qBuffer = qBytes.ToArray();
-            var dpBytes = privateKey.DP.ToByteArrayUnsigned().ToList();
+            var dpBytes = BigIntegers.AsUnsignedByteArray(length, privateKey.DP).ToList();
             dpBytes.Add(0x80);
             while (dpBytes.Count % 8 != 0) dpBytes.Add(0x00);
             byte[] dpBuffer = dpBytes.ToArray();
-            var dqBytes = privateKey.DQ.ToByteArrayUnsigned().ToList();
+            var dqBytes = BigIntegers.AsUnsignedByteArray(length, privateKey.DQ).ToList();
             dqBytes.Add(0x80);
             while (dqBytes.Count % 8 != 0) dqBytes.Add(0x00);
             byte[] dqBuffer = dqBytes.ToArray();
-            var qInvBytes = privateKey.QInv.ToByteArrayUnsigned().ToList();
+            var qInvBytes = BigIntegers.AsUnsignedByteArray(length, privateKey.QInv).ToList();
             qInvBytes.Add(0x80);
             while (qInvBytes.Count % 8 != 0) qInvBytes.Add(0x00);
             byte[] qInvBuffer = qInvBytes.ToArray();

@@ -75,22 +75,24 @@ public class CipherToolTests
     }
 
     [Theory]
-    [InlineData("0123456789ABCDEFFEDCBA9876543210")]
-    [InlineData("0123456789ABCDEFFEDCBA987654321089ABCDEF01234567")]
-    public void Encrypt3Des_Ecb_EqualsDotNetTripleDes(string keyHex)
+    [InlineData("0123456789ABCDEFFEDCBA9876543210", CipherMode.ECB)]
+    [InlineData("0123456789ABCDEFFEDCBA987654321089ABCDEF01234567", CipherMode.ECB)]
+    [InlineData("0123456789ABCDEFFEDCBA9876543210", CipherMode.CBC)]
+    public void Encrypt3Des_EqualsDotNetTripleDes(string keyHex, CipherMode mode)
     {
         var key = Convert.FromHexString(keyHex);
         var data = Data[..16];
 
-        var encrypted = DesCipher.Encrypt_3DES(data, key, CipherMode.ECB, PaddingMode.None);
+        var encrypted = DesCipher.Encrypt_3DES(data, key, mode, PaddingMode.None);
 
-        Assert.Equal(DotNetTripleDes(key, CipherMode.ECB, data), encrypted);
+        Assert.Equal(DotNetTripleDes(key, mode, data), encrypted);
     }
 
     [Theory]
     [InlineData(8, CipherMode.CBC, PaddingMode.None, 16)]
     [InlineData(16, CipherMode.CBC, PaddingMode.PKCS7, 13)]
     [InlineData(24, CipherMode.ECB, PaddingMode.PKCS7, 16)]
+    [InlineData(16, CipherMode.CBC, PaddingMode.ANSIX923, 13)]
     public void Encrypt3Des_RoundTrips(int keyLength, CipherMode mode, PaddingMode padding, int dataLength)
     {
         var key = Convert.FromHexString("0123456789ABCDEFFEDCBA987654321089ABCDEF01234567")[..keyLength];
@@ -254,10 +256,12 @@ public class CipherToolTests
         Assert.Throws<ArgumentException>(() => new RSAKey(63, Exponent));
     }
 
-    [Fact]
-    public void OldRsaKey_PrivateComponentsUnderZmk_RoundTrip()
+    [Theory]
+    [InlineData("AD9F")]
+    [InlineData("AC9F")] // qInv has a leading zero byte
+    public void OldRsaKey_PrivateComponentsUnderZmk_RoundTrip(string qTail)
     {
-        var key = RSAKey.ReconstructFromPQE(P, Q, Exponent);
+        var key = RSAKey.ReconstructFromPQE(P, [.. Q[..^2], .. Convert.FromHexString(qTail)], Exponent);
 
         var encrypted = key.ExportPrivateKeyComponentsToZMK(Zmk);
         var imported = RSAKey.ImportPrivateKeyComponentsFromZMK(encrypted, Zmk, Exponent);

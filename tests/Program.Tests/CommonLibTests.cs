@@ -112,7 +112,7 @@ public class CommonLibTests
     public void ParseCertificate_SplitsIssuerAndIccFields()
     {
         var issuer = Functions.ParseCertificate<IssCertificate>(IssuerBlock());
-        var icc = Functions.ParseCertificate<IccCertificate>(Hex("6A04" + "5413330089600010FFFF" + "1230000001010180" + "03A1A2A3BBBB" + new string('2', 40) + "BC"));
+        var icc = Functions.ParseCertificate<IccCertificate>(Hex("6A04" + "5413330089600010FFFF" + "12300000010101BB" + "03A1A2A3BBBB" + new string('2', 38) + "BB" + "BC"));
 
         Assert.Equal(Hex("123456FF"), issuer.IssuerIdentifier);
         Assert.Equal(0x80, issuer.IssuerPublicKeyLength);
@@ -121,6 +121,8 @@ public class CommonLibTests
         Assert.Equal(0xBC, issuer.RecoveredDataTrailer);
         Assert.Equal(Hex("5413330089600010FFFF"), icc.ApplicationPAN);
         Assert.Equal(Hex("A1A2A3"), icc.IccPublicKey);
+        Assert.Equal(0xBB, icc.ICCPublicKeyLength);
+        Assert.Equal(Hex(new string('2', 38) + "BB"), icc.HashResult);
     }
 
     [Fact]

@@ -274,7 +274,8 @@ namespace CommonLib.Support
                 Array.Copy(data, i, fieldData, 0, len);
                 i += len;
 
-                fieldData = RemoveTrailingPadding(fieldData);
+                if (attribute.IsDynamicLength)
+                    fieldData = RemoveTrailingPadding(fieldData);
 
                 if (property.PropertyType == typeof(byte))
                 {
