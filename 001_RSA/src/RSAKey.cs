@@ -65,8 +65,7 @@ namespace CipherTool
             using (RSA rsaTemp = RSA.Create(rsaPublicKeyParams))
             {
                 // Экспортируем публичный ключ в формате DER
-                byte[] publicKeyDer = rsaTemp.ExportRSAPublicKey();
-                return publicKeyDer;
+                return rsaTemp.ExportRSAPublicKey();
             }
         }
         public static RSAKey ImportPublicKeyFromDER(byte[] derBytes)
@@ -127,33 +126,32 @@ namespace CipherTool
             expBytes.Add(0x80);
             while (expBytes.Count % 8 != 0) expBytes.Add(0x00);
 
-            return DesCipher.Encrypt_3DES(expBytes.ToArray(), zmk, CipherMode.ECB, PaddingMode.None);;
+            return DesCipher.Encrypt_3DES(expBytes.ToArray(), zmk, CipherMode.ECB, PaddingMode.None);
         }
         public static RSAKey ImportPrivateKeyComponentsFromZMK(byte[] encryptedComponents, byte[] zmk, byte[] exponentBytes)
         {
             var decrypted = DesCipher.Decrypt_3DES(encryptedComponents, zmk, CipherMode.ECB, PaddingMode.None);
-            byte[] decryptedHex = HexConversion.HexStringToByteArray(HexConversion.ByteArrayToHexString(decrypted));
-            if (decryptedHex.Length % 5 != 0) throw new Exception("Wrong Lenght CRT under ZMK");
+            if (decrypted.Length % 5 != 0) throw new Exception("Wrong Lenght CRT under ZMK");
             List<byte> p = new List<byte>();
             List<byte> q = new List<byte>();
             List<byte> dp = new List<byte>();
             List<byte> dq = new List<byte>();
             List<byte> qInv = new List<byte>();
-            for (int i = 0; i < decryptedHex.Length / 5; i++)
+            for (int i = 0; i < decrypted.Length / 5; i++)
             {
-                if ((decryptedHex[i + 0 * (decryptedHex.Length / 5)] == 0x80 && decryptedHex[i + 0 * (decryptedHex.Length / 5) + 1] == 0x00) &&
-                    (decryptedHex[i + 1 * (decryptedHex.Length / 5)] == 0x80 && decryptedHex[i + 1 * (decryptedHex.Length / 5) + 1] == 0x00) &&
-                    (decryptedHex[i + 2 * (decryptedHex.Length / 5)] == 0x80 && decryptedHex[i + 2 * (decryptedHex.Length / 5) + 1] == 0x00) &&
-                    (decryptedHex[i + 3 * (decryptedHex.Length / 5)] == 0x80 && decryptedHex[i + 3 * (decryptedHex.Length / 5) + 1] == 0x00) &&
-                    (decryptedHex[i + 3 * (decryptedHex.Length / 5)] == 0x80 && decryptedHex[i + 3 * (decryptedHex.Length / 5) + 1] == 0x00))
+                if ((decrypted[i + 0 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 0 * (decrypted.Length / 5) + 1] == 0x00) &&
+                    (decrypted[i + 1 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 1 * (decrypted.Length / 5) + 1] == 0x00) &&
+                    (decrypted[i + 2 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 2 * (decrypted.Length / 5) + 1] == 0x00) &&
+                    (decrypted[i + 3 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 3 * (decrypted.Length / 5) + 1] == 0x00) &&
+                    (decrypted[i + 3 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 3 * (decrypted.Length / 5) + 1] == 0x00))
                 {
                     break;
                 }
-                p.Add(decryptedHex[i + 0 * (decryptedHex.Length / 5)]);
-                q.Add(decryptedHex[i + 1 * (decryptedHex.Length / 5)]);
-                dp.Add(decryptedHex[i + 2 * (decryptedHex.Length / 5)]);
-                dq.Add(decryptedHex[i + 3 * (decryptedHex.Length / 5)]);
-                qInv.Add(decryptedHex[i + 4 * (decryptedHex.Length / 5)]);
+                p.Add(decrypted[i + 0 * (decrypted.Length / 5)]);
+                q.Add(decrypted[i + 1 * (decrypted.Length / 5)]);
+                dp.Add(decrypted[i + 2 * (decrypted.Length / 5)]);
+                dq.Add(decrypted[i + 3 * (decrypted.Length / 5)]);
+                qInv.Add(decrypted[i + 4 * (decrypted.Length / 5)]);
             }
             return ReconstructFromPQE(p.ToArray(), q.ToArray(), exponentBytes);
         }
@@ -162,8 +160,7 @@ namespace CipherTool
         {
             // Используем движок RSA
             var signer = new RsaBlindedEngine(); // RsaBlindedEngine это стандартный класс для RSA
-            var privKey = privateKey;
-            signer.Init(true, privKey); // true для шифрования, используя закрытый ключ
+            signer.Init(true, privateKey); // true для шифрования, используя закрытый ключ
 
             // Шифруем данные
             return signer.ProcessBlock(data, 0, data.Length);
@@ -173,8 +170,7 @@ namespace CipherTool
         public byte[] DecryptWithPublicKey(byte[] data)
         {
             var signer = new RsaBlindedEngine(); // Блочный движок RSA с поддержкой "слепила"
-            var pubKey = publicKey;
-            signer.Init(false, pubKey); // false для расшифровки, используя открытый ключ
+            signer.Init(false, publicKey); // false для расшифровки, используя открытый ключ
 
             // Приведение данных по модулю N (если данные >= N, то результат будет некорректным)
             var modulus = publicKey.Modulus;
@@ -316,9 +312,9 @@ namespace CipherTool
         public static RSAKey ReconstructFromDEN(byte[] dBytes, byte[] nBytes, byte[] PubExp)
         {
             BigInteger d = new BigInteger(1, dBytes);
-            BigInteger PublicExponent = new BigInteger(1, PubExp);
+            BigInteger publicExponent = new BigInteger(1, PubExp);
             BigInteger n = new BigInteger(1, nBytes);
-            BigInteger r = d.Multiply(PublicExponent).Subtract(BigInteger.One);
+            BigInteger r = d.Multiply(publicExponent).Subtract(BigInteger.One);
 
             // Делим r на 2, пока не получим нечетное число.
             int s = 0;
@@ -376,8 +372,8 @@ namespace CipherTool
             BigInteger qInv = q.ModInverse(p);
 
             // Создаем параметры ключей.
-            var publicKey = new RsaKeyParameters(false, n, PublicExponent);
-            var privateKey = new RsaPrivateCrtKeyParameters(n, PublicExponent, d, p, q, dP, dQ, qInv);
+            var publicKey = new RsaKeyParameters(false, n, publicExponent);
+            var privateKey = new RsaPrivateCrtKeyParameters(n, publicExponent, d, p, q, dP, dQ, qInv);
 
             return new RSAKey
             {
