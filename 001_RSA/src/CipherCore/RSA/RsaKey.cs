@@ -235,8 +235,7 @@ namespace CipherTool
                 if (_publicKey is not RsaKeyParameters pub || pub.IsPrivate)
                     throw new InvalidOperationException("Public key is not initialized.");
                 
-                var n = pub.Modulus;
-                return n.ToByteArrayUnsigned().Length;
+                return pub.Modulus.ToByteArrayUnsigned().Length;
             }
         }
 
@@ -273,12 +272,10 @@ namespace CipherTool
             if (_privateKey is not RsaPrivateCrtKeyParameters crtKey)
                 throw new InvalidOperationException("Stored private key is not an RSA CRT key.");
 
-            var e = crtKey.PublicExponent.IntValueExact;
-
             return new RsaPrivateCrtComponents
             {
                 Modulus = crtKey.Modulus.ToByteArrayUnsigned(),
-                PublicExponent = e,
+                PublicExponent = crtKey.PublicExponent.IntValueExact,
                 PrivateExponent = crtKey.Exponent.ToByteArrayUnsigned(),
                 P = crtKey.P.ToByteArrayUnsigned(),
                 Q = crtKey.Q.ToByteArrayUnsigned(),
@@ -338,15 +335,15 @@ namespace CipherTool
         /// </summary>
         public void ImportKeyFromDenComponents(byte[] dBytes, byte[] nBytes, int PubExp)
         {
-            // === Шаг 1: Конвертируем входные данные в BigInteger (big-endian) ===
+            // Конвертируем входные данные в BigInteger (big-endian)
             var d = new BigInteger(1, dBytes);
             var e = new BigInteger(PubExp.ToString());
             var n = new BigInteger(1, nBytes);
 
-            // === Шаг 2: Вычисляем k = d * e - 1 ===
+            // Вычисляем k = d * e - 1
             var k = d.Multiply(e).Subtract(BigInteger.One);
 
-            // === Шаг 3: Находим t и s, такие что: k = 2^t * s, где s — нечётное ===
+            // Находим t и s, такие что: k = 2^t * s, где s — нечётное
             int t = 0;
             while (k.Mod(BigInteger.Two).Equals(BigInteger.Zero))
             {
@@ -354,7 +351,7 @@ namespace CipherTool
                 t++;
             }
 
-            // === Шаг 4: Ищем случайное base ∈ [2, n-2], такое что: gcd(base^s - 1, n) = p или q ===
+            // Ищем случайное base ∈ [2, n-2], такое что: gcd(base^s - 1, n) = p или q
             var rand = new SecureRandom();
             const int MaxAttempts = 10000;
 
@@ -405,7 +402,7 @@ namespace CipherTool
 
             _publicKey = new RsaKeyParameters(false, n, e);
 
-            // === Шаг 7: Создаём приватный RSA-ключ с CRT-компонентами ===
+            // Создаём приватный RSA-ключ с CRT-компонентами
             _privateKey = new RsaPrivateCrtKeyParameters(
                 n, e, d, p, q, dp, dq, qInv
             );
