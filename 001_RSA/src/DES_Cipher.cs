@@ -28,25 +28,25 @@ public static class DesCipher
 
 	private static byte[] DesEncrypt(byte[] data, byte[] key, CipherMode c_mode, PaddingMode p_mode)
 	{
-		using var tdes = DES.Create();
-		tdes.Key = key;
-		tdes.Mode = c_mode;
-		tdes.Padding = p_mode;
-		tdes.IV = new byte[8];
+		using var des = DES.Create();
+		des.Key = key;
+		des.Mode = c_mode;
+		des.Padding = p_mode;
+		des.IV = new byte[8];
 
-		using var encryptor = tdes.CreateEncryptor();
+		using var encryptor = des.CreateEncryptor();
 		return encryptor.TransformFinalBlock(data, 0, data.Length);
 	}
 
 	private static byte[] DesDecrypt(byte[] data, byte[] key, CipherMode c_mode, PaddingMode p_mode)
 	{
-		using var tdes = DES.Create();
-		tdes.Key = key;
-		tdes.Mode = c_mode;
-		tdes.Padding = p_mode;
-		tdes.IV = new byte[8];
+		using var des = DES.Create();
+		des.Key = key;
+		des.Mode = c_mode;
+		des.Padding = p_mode;
+		des.IV = new byte[8];
 
-		using var decryptor = tdes.CreateDecryptor();
+		using var decryptor = des.CreateDecryptor();
 		return decryptor.TransformFinalBlock(data, 0, data.Length);
 	}
 
@@ -108,14 +108,14 @@ public static class DesCipher
 			Array.Copy(key1, 0, key3, 0, 8);
 		}
 
-		var decrypted3 = TdesCryptLegacy(data, [.. key1, .. key2, .. key3], encrypt: false, mode: c_mode);
+		var decrypted = TdesCryptLegacy(data, [.. key1, .. key2, .. key3], encrypt: false, mode: c_mode);
 
 		if (p_mode is PaddingMode.None or PaddingMode.Zeros)
 		{
-			return decrypted3;
+			return decrypted;
 		}
 
-		return UnpadPkcs7(decrypted3, 8, checkPadBytes: p_mode == PaddingMode.PKCS7);
+		return UnpadPkcs7(decrypted, 8, checkPadBytes: p_mode == PaddingMode.PKCS7);
 	}
 
 	private static byte[] UnpadPkcs7(byte[] buf, int blockSize, bool checkPadBytes)
