@@ -185,10 +185,10 @@ namespace CommonLib.Support
             // Преобразуем в список, чтобы можно было добавлять элементы
             List<byte> paddedList = inputBytes.ToList();
 
-            // Шаг 1: Всегда добавляем 0x80
+            // Всегда добавляем 0x80
             paddedList.Add(0x80);
 
-            // Шаг 2: Вычисляем, сколько ещё 0x00 нужно для кратности 8
+            // Вычисляем, сколько ещё 0x00 нужно для кратности 8
             int paddingNeeded = 8 - (paddedList.Count % 8);
 
             // Если paddingNeeded = 8, это не проблема: просто не добавляем нули

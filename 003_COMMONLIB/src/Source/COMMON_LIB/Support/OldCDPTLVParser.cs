@@ -1,4 +1,3 @@
-using CommonLib.Support;
 using System;
 using System.Collections.Generic;
 
@@ -9,7 +8,7 @@ namespace CommonLib.Support
 
         public static List<TLVParser.TLVItem> Parse(byte[] data)
         {
-            return ParseChipData(CommonLib.Support.Functions.ByteArrayToHexString(data));
+            return ParseChipData(Functions.ByteArrayToHexString(data));
         }
         private static List<TLVParser.TLVItem> ParseChipData(string rawChipData)
         {
@@ -48,7 +47,6 @@ namespace CommonLib.Support
             Byte[] valueBuf;
 
             Int32 curPos = startIndex;
-            Int32 adlen = 0;
             List<Byte> tag = new List<Byte>();
 
             // определяем размер тэга
@@ -61,10 +59,10 @@ namespace CommonLib.Support
             }
             if (tagSize == 1)
             {
-                bool isThree = false;
+                bool sizeFound = false;
                 foreach (var firstData in _cdpFirstByteOfThreeBytes)
                 {
-                    if (isThree)
+                    if (sizeFound)
                     {
                         break;
                     }
@@ -77,16 +75,16 @@ namespace CommonLib.Support
                         else if (i == firstData.Length - 1)
                         {
                             tagSize = 3;
-                            isThree = true;
+                            sizeFound = true;
                         }
                     }
                 }
-                if (!isThree)
+                if (!sizeFound)
                 {
 
                     foreach (var firstData in _cdpFirstByteOfTwoBytes)
                     {
-                        if (isThree)
+                        if (sizeFound)
                         {
                             break;
                         }
@@ -99,7 +97,7 @@ namespace CommonLib.Support
                             else if (i == firstData.Length - 1)
                             {
                                 tagSize = 2;
-                                isThree = true;
+                                sizeFound = true;
                             }
                         }
                     }
@@ -113,8 +111,6 @@ namespace CommonLib.Support
 
             tag.Add(data[curPos]);
             Int32 valueSize = data[curPos++];
-
-            curPos += adlen;
 
             valueBuf = new Byte[valueSize];
             Buffer.BlockCopy(data, curPos, valueBuf, 0, valueSize);
