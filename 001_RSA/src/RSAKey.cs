@@ -143,7 +143,7 @@ namespace CipherTool
                     (decrypted[i + 1 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 1 * (decrypted.Length / 5) + 1] == 0x00) &&
                     (decrypted[i + 2 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 2 * (decrypted.Length / 5) + 1] == 0x00) &&
                     (decrypted[i + 3 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 3 * (decrypted.Length / 5) + 1] == 0x00) &&
-                    (decrypted[i + 3 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 3 * (decrypted.Length / 5) + 1] == 0x00))
+                    (decrypted[i + 4 * (decrypted.Length / 5)] == 0x80 && decrypted[i + 4 * (decrypted.Length / 5) + 1] == 0x00))
                 {
                     break;
                 }

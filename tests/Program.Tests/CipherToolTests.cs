@@ -241,6 +241,8 @@ public class CipherToolTests
 
         Assert.Equal(Data, Key.DecryptWithPublicKey(fromCrt.EncryptWithPrivateKey(Data)));
         Assert.Equal(Data, Key.DecryptWithPublicKey(fromDen.EncryptWithPrivateKey(Data)));
+        Assert.Equal(Key.ToString(), fromCrt.ToString());
+        Assert.Equal(Key.ToString(), fromDen.ToString());
     }
 
     [Fact]

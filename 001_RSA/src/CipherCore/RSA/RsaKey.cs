@@ -328,6 +328,8 @@ namespace CipherTool
             );
 
             _publicKey = new RsaKeyParameters(false, n, e);
+            KeySizeInBits = n.BitLength;
+            PublicExponent = publicExponent;
         }
 
         /// <summary>
@@ -401,6 +403,8 @@ namespace CipherTool
             var qInv = q.ModInverse(p);
 
             _publicKey = new RsaKeyParameters(false, n, e);
+            KeySizeInBits = n.BitLength;
+            PublicExponent = PubExp;
 
             // Создаём приватный RSA-ключ с CRT-компонентами
             _privateKey = new RsaPrivateCrtKeyParameters(
